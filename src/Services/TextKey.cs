@@ -1,0 +1,65 @@
+namespace JalnoRia.Windows.Services;
+
+/// <summary>
+/// Keys for user-visible strings, so each language can supply its own text for the same key. Adding
+/// a key means every supported language needs a matching entry, otherwise that text has no
+/// translation. Some keys pair a title with a message, such as ProfileInUse and
+/// ProfileInUseMessage.
+/// </summary>
+public enum TextKey
+{
+    Connect,
+    Disconnect,
+    Update,
+    Updating,
+    Connection,
+    Disconnected,
+    Connected,
+    Duration,
+    Memory,
+    Logs,
+    Activity,
+    Minute,
+    WaitingForNetworkActivity,
+    Profiles,
+    NoProfileSelected,
+    ValidateProfile,
+    AddProfile,
+    EditProfile,
+    DeleteProfile,
+    InstallService,
+    UpdateService,
+    Installing,
+    ServiceUpdateInProgress,
+    ServiceUnavailable,
+    ServiceUpdateRequired,
+    ServiceApprovalRequired,
+    OpenServiceSettings,
+    ProfileInUse,
+    ProfileInUseMessage,
+    AreYouSure,
+    Yes,
+    No,
+    AddVpnProfile,
+    EditVpnProfile,
+    Save,
+    ProfileName,
+    RemoteConfigUrl,
+    Cancel,
+    InvalidHttpsProfileUrl,
+    UpdateInstalled,
+    Ok,
+    Language,
+    VpnDisconnectedUnexpectedly,
+    DisconnectReason,
+    RuleSetDownloadFailed,
+    VpnProcessExited,
+    StandaloneConflict,
+    TechnicalDetails,
+    SingBoxExitCode,
+    RequestProfiles,
+    GetVpnProfiles,
+    EnrollmentToken,
+    WaitingForApproval,
+    GettingConfig
+}
