@@ -40,6 +40,14 @@ public sealed class App : Application
         }
     }
 
+    private void NetworkDiagnosticsMenuItem_OnClick(object? sender, EventArgs e)
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime { MainWindow: MainWindow window })
+        {
+            window.ShowNetworkDiagnostics();
+        }
+    }
+
     public event EventHandler<string>? ThemePreferenceChanged;
 
     public void ApplyThemePreference(string? preference, bool notify = true)

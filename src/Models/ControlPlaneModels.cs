@@ -47,3 +47,16 @@ public sealed record ProfileReconciliationResult(
     int Updated,
     int Removed,
     bool Changed);
+
+/// <summary>
+/// One entry of the published profile list in a sync response; the policy lease signs the same
+/// id, name and revision.
+/// </summary>
+public sealed record ControlPlaneProfileManifest(Guid ProfileId, string Name, long Revision);
+
+/// <summary>
+/// A published profile with the address of its sing-box config.
+/// </summary>
+public sealed record ControlPlaneProfile(Guid ProfileId, string Name, long Revision, string SourceUrl);
+
+public sealed record EnrollmentResponse(string DeviceStatus);
