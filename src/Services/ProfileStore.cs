@@ -31,13 +31,27 @@ public sealed class ProfileStore
         return settings;
     }
 
+    /// <summary>
+    /// Callers save without waiting for each other, so saves take turns: two at once would collide
+    /// on the open file and one change would be lost.
+    /// </summary>
+    private static readonly SemaphoreSlim SaveGate = new(1, 1);
+
     public async Task SaveAsync(AppSettings settings)
     {
-        Directory.CreateDirectory(AppPaths.DataDirectory);
-        // File.Create truncates the file first. A failure partway through serialization can leave
-        // it partly written.
-        await using var stream = File.Create(AppPaths.ProfilesPath);
-        await JsonSerializer.SerializeAsync(stream, settings, JsonOptions);
+        await SaveGate.WaitAsync();
+        try
+        {
+            Directory.CreateDirectory(AppPaths.DataDirectory);
+            // File.Create truncates the file first. A failure partway through serialization can
+            // leave it partly written.
+            await using var stream = File.Create(AppPaths.ProfilesPath);
+            await JsonSerializer.SerializeAsync(stream, settings, JsonOptions);
+        }
+        finally
+        {
+            SaveGate.Release();
+        }
     }
 
     private static async Task<AppSettings?> ReadAsync(string path)
