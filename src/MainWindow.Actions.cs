@@ -13,6 +13,12 @@ public sealed partial class MainWindow : Window
 {
     private bool _connectionToggleInProgress;
 
+    /// <summary>
+    /// Counts the connects and disconnects that the service has carried out, so a status poll can
+    /// tell that its answer was asked for before the latest one.
+    /// </summary>
+    private int _connectionChanges;
+
     private async void RequestProfiles_Click(object? sender, RoutedEventArgs e)
     {
         RequestProfilesButton.IsEnabled = false;
@@ -145,6 +151,7 @@ public sealed partial class MainWindow : Window
             }
 
             await _serviceClient.StartAsync(configJson, _shutdown.Token);
+            _connectionChanges++;
             _connectedProfileId = selected.Id;
             await BeginConnectionSessionAsync(selected, DateTimeOffset.UtcNow);
             SetConnected();
@@ -163,6 +170,7 @@ public sealed partial class MainWindow : Window
     private async Task DisconnectAsync()
     {
         var finalStatus = await _serviceClient.StopAsync(_shutdown.Token);
+        _connectionChanges++;
         await CompleteActiveConnectionSessionAsync(finalStatus);
         _connectedProfileId = null;
         SetDisconnected(resetStats: true);

@@ -440,7 +440,15 @@ public sealed partial class MainWindow : Window
             return;
         }
 
+        // A status asked for before a connect or disconnect finished may predate it; that call's
+        // own refresh shows the new state, so the older answer is dropped.
+        var connectionChanges = _connectionChanges;
         var status = await TryGetServiceStatusAsync();
+        if (connectionChanges != _connectionChanges)
+        {
+            return;
+        }
+
         if (status is null)
         {
             if (await TryGetServiceRegistrationStatusAsync() == ServiceRegistrationStatus.RequiresApproval)
