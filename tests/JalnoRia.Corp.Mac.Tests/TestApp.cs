@@ -18,6 +18,14 @@ namespace JalnoRia.Corp.Mac.Tests;
 
 public static class TestApp
 {
+    /// <summary>
+    /// The tests read the settings file while the window may be writing it. The runtime's advisory
+    /// file locks would turn such a read into a failed save in the window, which a user never
+    /// causes, so they are off in the test process; a read that meets a half-written file is retried.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void AllowReadsBesideTheWindowsWrites() => AppContext.SetSwitch("System.IO.DisableFileLocking", true);
+
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
@@ -34,7 +42,20 @@ public static class TestApp
     /// <summary>
     /// Read off the UI thread, so a wait on the UI thread cannot block the read's own continuation.
     /// </summary>
-    public static AppSettings LoadSettings() => Task.Run(() => new ProfileStore().LoadAsync()).GetAwaiter().GetResult();
+    public static AppSettings LoadSettings()
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return Task.Run(() => new ProfileStore().LoadAsync()).GetAwaiter().GetResult();
+            }
+            catch (System.Text.Json.JsonException) when (attempt < 20)
+            {
+                Thread.Sleep(25);
+            }
+        }
+    }
 
     /// <summary>
     /// Opens the window as the app does and waits until its start-up has logged the version.

@@ -77,6 +77,7 @@ public sealed class WindowJobTests
         Assert.Equal("Язык", ToolTip.GetTip(window.Get<ComboBox>("LanguageSelector")));
         Assert.Equal("Сетевая активность", window.Get<NetworkActivityGraph>("NetworkActivityGraph").EmptyStateText);
         await WaitUntilAsync(() => Equals(ButtonNamed(window, "ConnectionButton").Content, "Сервис недоступен"));
+        await WaitUntilAsync(() => LoadSettings().Language == "ru");
         window.Close();
 
         var restarted = await OpenWindowAsync();
