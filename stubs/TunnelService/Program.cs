@@ -114,7 +114,8 @@ app.MapGet("/jalnoria-corp/status", () =>
     lock (gate) return Results.Json(Status(), web);
 });
 
-Console.WriteLine($"Tunnel service stand-in {version}");
+// Printed once the port is bound, so a starter can tell this process answers and not another.
+app.Lifetime.ApplicationStarted.Register(() => Console.WriteLine($"Tunnel service stand-in {version} listening"));
 app.Run();
 
 // Ends the run and keeps its traffic totals, so the stop answer still carries them.
