@@ -18,18 +18,12 @@ namespace JalnoRia.Corp.Mac.Tests;
 
 public static class TestApp
 {
-    /// <summary>
-    /// The tests read the settings file while the window may be writing it. The runtime's advisory
-    /// file locks would turn such a read into a failed save in the window, which a user never
-    /// causes, so they are off in the test process; a read that meets a half-written file is retried.
-    /// </summary>
-    [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void AllowReadsBesideTheWindowsWrites() => AppContext.SetSwitch("System.IO.DisableFileLocking", true);
-
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     public static string RepositoryRoot { get; } = FindRepositoryRoot();
+
+    private static MainWindow? s_lastWindow;
 
     /// <summary>
     /// Points the app's data directory at a new empty folder, as on a machine that never ran it.
@@ -40,7 +34,8 @@ public static class TestApp
     public static Task SaveSettingsAsync(AppSettings settings) => new ProfileStore().SaveAsync(settings);
 
     /// <summary>
-    /// Read off the UI thread, so a wait on the UI thread cannot block the read's own continuation.
+    /// Read off the UI thread, so a wait on the UI thread cannot block the read's own continuation;
+    /// a read that meets the window's half-written file is tried again.
     /// </summary>
     public static AppSettings LoadSettings()
     {
@@ -63,6 +58,7 @@ public static class TestApp
     public static async Task<MainWindow> OpenWindowAsync()
     {
         var window = new MainWindow();
+        s_lastWindow = window;
         window.Show();
         await WaitUntilAsync(() => Logs(window).Any(line => line.Contains("JalnoRia corp ")));
         return window;
@@ -99,7 +95,8 @@ public static class TestApp
         {
             if (DateTime.UtcNow > deadline)
             {
-                throw new TimeoutException("The window did not reach the expected state in time.");
+                throw new TimeoutException("The window did not reach the expected state in time. Its log:\n"
+                    + string.Join('\n', s_lastWindow is null ? [] : Logs(s_lastWindow)));
             }
             await Task.Delay(50);
         }

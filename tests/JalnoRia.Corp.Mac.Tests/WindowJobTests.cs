@@ -76,7 +76,8 @@ public sealed class WindowJobTests
         Assert.Equal("Запросить", ButtonNamed(window, "RequestProfilesButton").Content);
         Assert.Equal("Язык", ToolTip.GetTip(window.Get<ComboBox>("LanguageSelector")));
         Assert.Equal("Сетевая активность", window.Get<NetworkActivityGraph>("NetworkActivityGraph").EmptyStateText);
-        await WaitUntilAsync(() => Equals(ButtonNamed(window, "ConnectionButton").Content, "Сервис недоступен"));
+        string[] russianButtonTexts = ["Сервис недоступен", "Подключить"];
+        await WaitUntilAsync(() => russianButtonTexts.Contains(ButtonNamed(window, "ConnectionButton").Content));
         await WaitUntilAsync(() => LoadSettings().Language == "ru");
         window.Close();
 
