@@ -25,15 +25,22 @@ public sealed class ServiceJobTests(StandIns standIns)
     /// </summary>
     internal static async Task<MainWindow> OpenWithValidatedProfileAsync(string ruleSetBase)
     {
-        NewUser();
-        await SaveSettingsAsync(new AppSettings
+        var window = await OpenWithProfileAsync(new ProfileEntry
         {
-            Profiles = [new ProfileEntry { Id = "lab", Name = "Lab", Url = "https://lab.example/config.json", CachedConfigJson = OfficeConfig(ruleSetBase) }],
-            LastSelectedProfileId = "lab"
+            Id = "lab", Name = "Lab", Url = "https://lab.example/config.json", CachedConfigJson = OfficeConfig(ruleSetBase)
         });
-        var window = await OpenWindowAsync();
         await WaitUntilAsync(() => Equals(ButtonNamed(window, "ConnectionButton").Content, "Connect"));
         return window;
+    }
+
+    /// <summary>
+    /// A new user whose only profile, selected, is this one.
+    /// </summary>
+    private static async Task<MainWindow> OpenWithProfileAsync(ProfileEntry profile)
+    {
+        NewUser();
+        await SaveSettingsAsync(new AppSettings { Profiles = [profile], LastSelectedProfileId = profile.Id });
+        return await OpenWindowAsync();
     }
 
     internal static Task InstallServiceAsync() => new ServiceInstaller().InstallAsync(CancellationToken.None);
@@ -60,13 +67,7 @@ public sealed class ServiceJobTests(StandIns standIns)
     [AvaloniaFact]
     public async Task ValidatingTheSelectedProfile_LogsItsSummaryAndCachesTheNormalizedConfig()
     {
-        NewUser();
-        await SaveSettingsAsync(new AppSettings
-        {
-            Profiles = [new ProfileEntry { Id = "office", Name = "Office", Url = standIns.ControlPlaneUrl + "configs/office-vless.json" }],
-            LastSelectedProfileId = "office"
-        });
-        var window = await OpenWindowAsync();
+        var window = await OpenWithProfileAsync(new ProfileEntry { Id = "office", Name = "Office", Url = standIns.ControlPlaneUrl + "configs/office-vless.json" });
 
         Click(ButtonNamed(window, "ValidateProfileButton"));
         await WaitUntilAsync(() => Logs(window).Any(line => line.EndsWith("Profile validated and ready.")));
@@ -82,13 +83,7 @@ public sealed class ServiceJobTests(StandIns standIns)
     [AvaloniaFact]
     public async Task ValidatingAFileThatIsNoVpnConfig_RejectsItAndCachesNothing()
     {
-        NewUser();
-        await SaveSettingsAsync(new AppSettings
-        {
-            Profiles = [new ProfileEntry { Id = "wrong", Name = "Wrong", Url = standIns.ControlPlaneUrl + "rule-sets/corp-domains.json" }],
-            LastSelectedProfileId = "wrong"
-        });
-        var window = await OpenWindowAsync();
+        var window = await OpenWithProfileAsync(new ProfileEntry { Id = "wrong", Name = "Wrong", Url = standIns.ControlPlaneUrl + "rule-sets/corp-domains.json" });
 
         Click(ButtonNamed(window, "ValidateProfileButton"));
         await WaitUntilAsync(() => Logs(window).Any(line => line.EndsWith("ERROR: Profile rejected.")));
