@@ -100,7 +100,9 @@ public sealed class PersonalProfileJobTests(StandIns standIns)
         await ServiceJobTests.InstallServiceAsync();
         var window = await ServiceJobTests.OpenWithValidatedProfileAsync(standIns.ControlPlaneUrl);
         Click(ButtonNamed(window, "ConnectionButton"));
-        await WaitUntilAsync(() => Text(window, "ConnectionStatusText") == "Connected");
+        // Connected for a second, as a person would see it before reaching for Delete; the poll
+        // can show the service running a moment before the connect call itself has returned.
+        await WaitUntilAsync(() => Text(window, "DurationText") != "00:00:00");
 
         Click(ButtonNamed(window, "DeleteProfileButton"));
         var message = await DialogAsync(window);
