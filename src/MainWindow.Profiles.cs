@@ -649,6 +649,7 @@ public sealed partial class MainWindow : Window
 
     private IBrush ThemeBrush(string key, IBrush fallback)
     {
-        return Avalonia.Application.Current?.FindResource(key) as IBrush ?? fallback;
+        var application = Avalonia.Application.Current;
+        return application?.FindResource(application.ActualThemeVariant, key) as IBrush ?? fallback;
     }
 }

@@ -97,6 +97,11 @@ public sealed class WindowJobTests
         ClickAppMenuItem("Dark");
         Assert.Equal(ThemeVariant.Dark, app.RequestedThemeVariant);
         await WaitUntilAsync(() => LoadSettings().ThemePreference == App.ThemeDark);
+        // The status poll colours the status itself; clearing the colour shows when it has been.
+        var statusText = window.Get<TextBlock>("ConnectionStatusText");
+        statusText.Foreground = null;
+        await WaitUntilAsync(() => statusText.Foreground is not null);
+        Assert.Same(app.FindResource(ThemeVariant.Dark, "PrimaryTextBrush"), statusText.Foreground);
         window.Close();
 
         app.ApplyThemePreference(App.ThemeSystem, notify: false);
