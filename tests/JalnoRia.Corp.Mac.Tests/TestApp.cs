@@ -13,6 +13,9 @@ using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(JalnoRia.Corp.Mac.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One dispatcher for all tests, as the app has one: a save that a closed window left running still
+// finishes and frees ProfileStore's save gate for the next test.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace JalnoRia.Corp.Mac.Tests;
 
