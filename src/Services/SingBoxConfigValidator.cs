@@ -206,7 +206,7 @@ public sealed class SingBoxConfigValidator
         {
             // Rules without rule_set, or whose sets are all non-remote or unknown, do not count
             // toward the required rule_set route.
-            if (!rule.TryGetProperty("rule_set", out var ruleSetRef)) continue;
+            if (rule.ValueKind != JsonValueKind.Object || !rule.TryGetProperty("rule_set", out var ruleSetRef)) continue;
             if (!RuleReferencesRemoteSet(ruleSetRef, remoteRuleSetTags)) continue;
 
             var action = GetString(rule, "action");

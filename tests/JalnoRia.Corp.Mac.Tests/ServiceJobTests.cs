@@ -235,6 +235,9 @@ public sealed class ServiceJobTests(StandIns standIns)
         var validator = new SingBoxConfigValidator();
         var routedToProxy = OfficeConfig("https://rules.example/").Replace("\"final\": \"direct\"", "\"final\": \"proxy\"");
         Assert.Equal(["route.final must be direct."], validator.Validate(routedToProxy).Errors);
+        var ruleAsPlainTag = OfficeConfig("https://rules.example/")
+            .Replace("{ \"rule_set\": \"corp-domains\", \"action\": \"route\", \"outbound\": \"proxy\" }", "\"corp-domains\"");
+        Assert.Equal(["At least one route rule must route a remote rule_set to an outbound."], validator.Validate(ruleAsPlainTag).Errors);
 
         var shadowsocks = """
             {"outbounds":[{"type":"shadowsocks","tag":"proxy","server":"ss.example","server_port":8388,"method":"rc4-md5","password":"x"}],
