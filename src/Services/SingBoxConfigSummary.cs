@@ -52,6 +52,7 @@ public sealed class SingBoxConfigSummary
     private static string[] ReadRuleSetTags(JsonElement root)
     {
         if (!root.TryGetProperty("route", out var route) ||
+            route.ValueKind != JsonValueKind.Object ||
             !route.TryGetProperty("rule_set", out var ruleSets) ||
             ruleSets.ValueKind != JsonValueKind.Array)
         {
