@@ -504,7 +504,8 @@ public sealed partial class MainWindow : Window
 
         SetConnectionButton(Text(TextKey.Disconnect), "#16A34A", "White", 22, FontWeight.SemiBold, true, true);
         SetConnectionStatus(connected: true);
-        DurationText.Text = TimeSpan.FromSeconds(status.ElapsedSeconds).ToString(@"hh\:mm\:ss");
+        var elapsed = TimeSpan.FromSeconds(status.ElapsedSeconds);
+        DurationText.Text = $@"{(int)elapsed.TotalHours:00}:{elapsed:mm\:ss}";
         NetworkUsageText.Text = FormatBytes(status.UploadedBytes) + " / " + FormatBytes(status.DownloadedBytes);
         ResourceUsageText.Text = $"{status.CpuPercent:0.0}% / {FormatBytes(status.MemoryBytes)}";
         UpdateNetworkActivity(status);
